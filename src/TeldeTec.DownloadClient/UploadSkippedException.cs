@@ -1,0 +1,3 @@
+namespace TeldeTec.DownloadClient;
+
+internal sealed class UploadSkippedException : Exception;
