@@ -31,7 +31,7 @@ internal sealed partial class TransferTaskCard : Panel, ITransferStatus
     internal long TotalBytes { get; private set; }
     internal double SpeedBytesPerSecond { get; private set; }
     internal string TransportType { get; private set; } = "正在识别线路";
-    public TransferTaskCard(Uri taskUri, string directory, string? relativeTarget, HttpClient client, SemaphoreSlim parallel, Action changed)
+    public TransferTaskCard(Uri taskUri, string directory, HttpClient client, SemaphoreSlim parallel, Action changed, string? relativeTarget)
     {
         Height = 132;
         Margin = new Padding(0, 0, 0, 14);
@@ -201,8 +201,8 @@ internal sealed partial class TransferTaskCard : Panel, ITransferStatus
             offset = 0;
         }
 
-        await using var source = await response.Content.ReadAsStreamAsync(routeToken);
-        await using var destination = new FileStream(partial, offset == 0 ? FileMode.Create : FileMode.Append,
+        using var source = await response.Content.ReadAsStreamAsync(routeToken);
+        using var destination = new FileStream(partial, offset == 0 ? FileMode.Create : FileMode.Append,
             FileAccess.Write, FileShare.Read, 1024 * 1024, FileOptions.Asynchronous | FileOptions.SequentialScan);
         var buffer = new byte[1024 * 1024];
         var received = offset;
@@ -238,7 +238,7 @@ internal sealed partial class TransferTaskCard : Panel, ITransferStatus
         if (!string.IsNullOrWhiteSpace(task.Checksum))
         {
             SetText(_status, "正在校验文件完整性…");
-            await using var stream = File.OpenRead(partial);
+            using var stream = File.OpenRead(partial);
             if (!Convert.ToHexString(await SHA256.HashDataAsync(stream, token))
                 .Equals(task.Checksum, StringComparison.OrdinalIgnoreCase))
             {
@@ -335,7 +335,7 @@ internal sealed partial class TransferTaskCard : Panel, ITransferStatus
         var name = new string(value.Select(c => invalid.Contains(c) ? '_' : c).ToArray()).Trim();
         return string.IsNullOrWhiteSpace(name) ? "技术群快传文件" : name;
     }
-    private static string FormatBytes(long value)
+    internal static string FormatBytes(long value)
     {
         string[] units = ["B", "KB", "MB", "GB", "TB"];
         double result = Math.Max(0, value);
@@ -343,7 +343,7 @@ internal sealed partial class TransferTaskCard : Panel, ITransferStatus
         for (; result >= 1024 && unit < units.Length - 1; result /= 1024, unit++) { }
         return $"{result:0.##} {units[unit]}";
     }
-    private static string ProgressText(long value, long total) =>
+    internal static string ProgressText(long value, long total) =>
         total > 0 ? $"{FormatBytes(value)} / {FormatBytes(total)} · {Math.Clamp(value * 100 / Math.Max(1, total), 0, 100)}%" : FormatBytes(value);
     internal static async Task<string> ErrorAsync(HttpResponseMessage response, string fallback)
     {

@@ -51,7 +51,7 @@ internal sealed class MainForm : Form
         {
             try
             {
-                await using NamedPipeServerStream pipe = new(PipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                using NamedPipeServerStream pipe = new(PipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 await pipe.WaitForConnectionAsync(token); using var reader = new StreamReader(pipe); string value = await reader.ReadToEndAsync(token);
                 if (!string.IsNullOrWhiteSpace(value)) BeginInvoke(() => { AddLaunch(value.Trim()); RestoreWindow(); });
             }
@@ -235,6 +235,9 @@ internal sealed class MainForm : Form
         RefreshSummary();
     }
 
+    internal const int BrandR = 20, BrandG = 117, BrandB = 88;
+    // 去掉控制字符与不可见的格式字符（零宽字符、方向控制符等），只留下可显示的文字。
+    internal static string NoImeText(string value) => new(value.Where(c => !char.IsControl(c) && char.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.Format).ToArray());
     internal static void StyleButton(Button button, bool accent = false)
     { button.FlatStyle = FlatStyle.Flat; button.FlatAppearance.BorderSize = 0; button.BackColor = accent ? Color.FromArgb(20, 117, 88) : Color.FromArgb(238, 245, 242); button.ForeColor = accent ? Color.White : Color.FromArgb(45, 82, 68); button.Cursor = Cursors.Hand; button.Padding = new Padding(9, 4, 9, 4); }
     internal static void AttachDeleteMenu(Control root, Action delete)

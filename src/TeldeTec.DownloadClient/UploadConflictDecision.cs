@@ -1,0 +1,3 @@
+namespace TeldeTec.DownloadClient;
+
+internal enum UploadConflictDecision { OverwriteThis, OverwriteAll, SkipThis, SkipAll }
