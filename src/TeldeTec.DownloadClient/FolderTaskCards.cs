@@ -5,9 +5,9 @@ internal abstract class FolderTaskCard(string folderName, TransferDirection dire
 {
     protected readonly List<ITransferStatus> Children = [];
 
-    protected void Refresh()
+    protected void RefreshTotals()
     {
-        if (InvokeRequired) { BeginInvoke(Refresh); return; }
+        if (InvokeRequired) { BeginInvoke(RefreshTotals); return; }
         IsRunning = Children.Any(child => child.IsRunning);
         IsCompleted = Children.All(child => child.IsCompleted);
         HasFailed = Children.Any(child => child.HasFailed);
@@ -36,7 +36,7 @@ internal sealed class FolderTransferTaskCard : FolderTaskCard
         : base(folderName, TransferDirection.Download, changed)
     {
         foreach (var file in files)
-            Children.Add(new TransferTaskCard(new Uri(file.TaskUrl), directory, client, parallel, Refresh, Path.Combine(folder, MainForm.SafeRelativePath(file.RelativePath))));
+            Children.Add(new TransferTaskCard(new Uri(file.TaskUrl), directory, client, parallel, RefreshTotals, Path.Combine(folder, MainForm.SafeRelativePath(file.RelativePath))));
     }
 
     internal void StartAll() { foreach (TransferTaskCard child in Children) _ = child.StartAsync(); }
@@ -48,7 +48,7 @@ internal sealed class FolderUploadTaskCard : FolderTaskCard
         : base(folderName, TransferDirection.Upload, changed)
     {
         new ToolTip().SetToolTip(this, localRoot);
-        foreach (var (path, relative) in files) Children.Add(new UploadTaskCard(initUri, path, client, parallel, Refresh, relative, policy));
+        foreach (var (path, relative) in files) Children.Add(new UploadTaskCard(initUri, path, client, parallel, RefreshTotals, relative, policy));
     }
 
     internal void StartAll() { foreach (UploadTaskCard child in Children) _ = child.StartAsync(); }
