@@ -20,7 +20,8 @@ internal sealed partial class TransferTaskCard
             Text = text, Left = left, Top = top, Width = width, Height = height, AutoEllipsis = ellipsis, BackColor = Color.Transparent,
             Font = new Font("Microsoft YaHei UI", size, style), ForeColor = style == FontStyle.Bold ? Color.FromArgb(34, 57, 48) : Color.FromArgb(81, 103, 93)
         };
-        label.MouseEnter += (_, _) => Reasons.SetToolTip(label, label.Tag as string);
+        label.MouseEnter += (_, _) => { if (label.Tag is string reason) Reasons.Show(reason, label, 0, label.Height); };
+        label.MouseLeave += (_, _) => Reasons.Hide(label);
         return label;
     }
 
