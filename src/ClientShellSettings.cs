@@ -7,7 +7,7 @@ internal sealed class ClientShellSettings
 {
     public string ServerUrl { get; set; } = "https://server.example";
 
-    private static string FilePath => Path.Combine(
+    internal static string FilePath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "TechQun",
         "WindowsClient",

@@ -59,11 +59,7 @@ internal sealed class ApiErrorEnvelope
 
 internal static class DeviceIdentity
 {
-    private static string FilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "TechQun",
-        "WindowsClient",
-        "device-id");
+    private static string FilePath => Path.Combine(Path.GetDirectoryName(ClientShellSettings.FilePath)!, "device-id");
 
     // 本设备的标识：第一次使用时生成，保存在客户端设置文件旁边。
     public static string GetOrCreate()

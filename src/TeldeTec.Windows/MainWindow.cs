@@ -35,8 +35,7 @@ internal sealed class MainWindow : System.Windows.Window
         try
         {
             _browser.DefaultBackgroundColor = Color.FromArgb(243, 247, 245);
-            _environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TechQun", "WindowsClient", "WebView2"));
+            _environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(Path.GetDirectoryName(ClientShellSettings.FilePath)!, "WebView2"));
             await _browser.EnsureCoreWebView2Async(_environment);
             var core = _browser.CoreWebView2;
             core.Settings.IsStatusBarEnabled = false;
