@@ -72,8 +72,7 @@ internal sealed class ClientBrowserWindow : System.Windows.Window
     private void NavigationStarting(object? sender, CoreWebView2NavigationStartingEventArgs args)
     {
         if (!Uri.TryCreate(args.Uri, UriKind.Absolute, out var uri)) return;
-        if (uri.Scheme.Equals("quareren-transfer", StringComparison.OrdinalIgnoreCase) ||
-            uri.Scheme.Equals("teldetec", StringComparison.OrdinalIgnoreCase))
+        if (MainWindow.IsTransferLink(uri))
         {
             args.Cancel = true;
             _handleTransfer(uri.ToString());

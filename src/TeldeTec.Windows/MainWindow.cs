@@ -72,7 +72,7 @@ internal sealed class MainWindow : System.Windows.Window
         Activate();
     }
 
-    private static bool IsTransferLink(Uri uri) =>
+    internal static bool IsTransferLink(Uri uri) =>
         uri.Scheme.Equals("quareren-transfer", StringComparison.OrdinalIgnoreCase) || uri.Scheme.Equals("teldetec", StringComparison.OrdinalIgnoreCase);
 
     private bool IsAllowed(Uri uri) =>
