@@ -53,5 +53,6 @@ public sealed class DownloadTests(TransferServerFixture server)
         Assert.Equal(Path.Combine("sub", "b.txt"), MainForm.SafeRelativePath("sub\\b.txt"));
         Assert.Throws<InvalidDataException>(() => MainForm.SafeRelativePath("sub/../../b.txt"));
         Assert.Throws<InvalidDataException>(() => MainForm.SafeRelativePath("/"));
+        Assert.Throws<InvalidDataException>(() => MainForm.SafeRelativePath(" .. /b.txt"));
     }
 }

@@ -202,7 +202,7 @@ internal sealed class MainForm : Form
     internal static string SafeRelativePath(string value)
     {
         string[] parts = value.Replace('\\', '/').Split('/', StringSplitOptions.RemoveEmptyEntries);
-        if (parts.Length == 0 || parts.Any(part => part == "." || part == "..")) throw new InvalidDataException("文件夹清单包含无效路径");
+        if (parts.Length == 0 || parts.Any(part => part.Trim() is "." or "..")) throw new InvalidDataException("文件夹清单包含无效路径");
         return Path.Combine(parts.Select(SafePathSegment).ToArray());
     }
     private static string LocalFolderRoot(string localPath, string relativePath) {
