@@ -242,6 +242,7 @@ internal sealed partial class TransferTaskCard : Panel, ITransferStatus
             if (!Convert.ToHexString(await SHA256.HashDataAsync(stream, token))
                 .Equals(task.Checksum, StringComparison.OrdinalIgnoreCase))
             {
+                stream.Dispose();
                 File.Delete(partial);
                 throw new InvalidDataException("完整性校验失败");
             }
