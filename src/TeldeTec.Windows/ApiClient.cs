@@ -11,6 +11,7 @@ public sealed class ApiClient
     private readonly HttpClient _http;
     private readonly JsonSerializerOptions _json;
     private StoredSession? _session;
+    private readonly SemaphoreSlim _refreshLock = new(1, 1);
     public Uri? BaseUri { get; private set; }
     public bool HasSession => _session != null;
 
@@ -121,7 +122,13 @@ public sealed class ApiClient
 
     private async Task RefreshAsync(CancellationToken cancellationToken)
     {
+        // 同时过期的多个请求只刷新一次：等待中的请求发现刷新令牌已被轮换，就直接使用新的访问令牌。
+        var seenRefreshToken = _session?.RefreshToken;
+        await _refreshLock.WaitAsync(cancellationToken);
+        try
+        {
         if (_session is null || BaseUri is null) throw new ApiException("设备会话不存在", "UNAUTHORIZED");
+        if (_session.RefreshToken != seenRefreshToken) return;
         using var response = await _http.PostAsJsonAsync(new Uri(BaseUri, "/api/v1/auth/refresh"), new { refreshToken = _session.RefreshToken }, cancellationToken);
         var result = await ReadAsync<RefreshResponse>(response, cancellationToken);
         _session.AccessToken = result.AccessToken;
@@ -129,6 +136,8 @@ public sealed class ApiClient
         _session.RefreshToken = result.RefreshToken;
         _session.RefreshTokenExpiresAt = result.RefreshTokenExpiresAt;
         CredentialStore.Save(_session);
+        }
+        finally { _refreshLock.Release(); }
     }
 
     private async Task<T> ReadAsync<T>(HttpResponseMessage response, CancellationToken cancellationToken)
