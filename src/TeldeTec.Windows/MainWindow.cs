@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
 using TeldeTec.DownloadClient;
@@ -81,7 +82,12 @@ internal sealed class MainWindow : System.Windows.Window
     private void OpenInternal(Uri uri) =>
         new ClientBrowserWindow(_environment!, uri, IsAllowed, OpenInternal, OpenExternal, HandleTransfer, WebMessage) { Owner = this }.Show();
 
-    private static void OpenExternal(Uri uri) => Process.Start(new ProcessStartInfo(uri.ToString()) { UseShellExecute = true });
+    // 只把 http/https 地址交给系统浏览器；快传链接交给内置快传，其他协议（file: 等）不打开。
+    private void OpenExternal(Uri uri)
+    {
+        if (IsTransferLink(uri)) HandleTransfer(uri.ToString());
+        else if (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps) Process.Start(new ProcessStartInfo(uri.ToString()) { UseShellExecute = true });
+    }
 
     private void HandleTransfer(string link) => _transfer.AddExternalTask(link);
 
@@ -116,6 +122,7 @@ internal sealed class MainWindow : System.Windows.Window
                 case "update-client":
                     var installer = new Uri(Text("url"));
                     if (!IsAllowed(installer)) throw new InvalidOperationException("更新地址不属于当前服务器");
+                    if (installer.Scheme != Uri.UriSchemeHttps && !installer.IsLoopback) throw new InvalidOperationException("非本机更新地址必须使用 HTTPS");
                     _ = UpdateClientAsync(Text("version"), installer);
                     break;
             }
@@ -155,6 +162,7 @@ internal sealed class MainWindow : System.Windows.Window
                     window.Report(received, total, received / Math.Max(0.001, watch.Elapsed.TotalSeconds));
                 }
             }
+            if (!IsSignedInstaller(path)) throw new InvalidDataException("安装程序没有有效的数字签名，已停止更新");
             window.BeginInstalling();
             Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
             System.Windows.Application.Current.Shutdown();
@@ -167,6 +175,45 @@ internal sealed class MainWindow : System.Windows.Window
                 System.Windows.MessageBox.Show(this, ex.Message, "客户端更新失败", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
         }
     }
+
+    // 安装程序须有 Windows 认可的 Authenticode 签名（WinVerifyTrust，WINTRUST_ACTION_GENERIC_VERIFY_V2，不弹界面）。
+    private static bool IsSignedInstaller(string path)
+    {
+        var file = new WinTrustFileInfo { Size = Marshal.SizeOf<WinTrustFileInfo>(), FilePath = path };
+        var filePointer = Marshal.AllocHGlobal(file.Size);
+        Marshal.StructureToPtr(file, filePointer, false);
+        try
+        {
+            var data = new WinTrustData { Size = Marshal.SizeOf<WinTrustData>(), UiChoice = 2, UnionChoice = 1, File = filePointer };
+            return WinVerifyTrust(IntPtr.Zero, new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"), ref data) == 0;
+        }
+        finally { Marshal.DestroyStructure<WinTrustFileInfo>(filePointer); Marshal.FreeHGlobal(filePointer); }
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct WinTrustFileInfo
+    {
+        public int Size;
+        public string FilePath;
+        public IntPtr File;
+        public IntPtr KnownSubject;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustData
+    {
+        public int Size;
+        public IntPtr PolicyCallbackData, SipClientData;
+        public int UiChoice, RevocationChecks, UnionChoice;
+        public IntPtr File;
+        public int StateAction;
+        public IntPtr StateData, UrlReference;
+        public int ProviderFlags, UiContext;
+        public IntPtr SignatureSettings;
+    }
+
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+    private static extern int WinVerifyTrust(IntPtr window, [MarshalAs(UnmanagedType.LPStruct)] Guid action, ref WinTrustData data);
 
     // 每个页面加载前注入：页面通过 window.techqun 调用客户端。
     internal static string SecondaryBridgeScript() => """
