@@ -11,7 +11,7 @@ internal sealed class MainForm : Form
 {
     private const string PipeName = "QuareRenFastTransfer.v1"; internal const string SharedPipeName = "QuareRenFastTransfer.v1";
     private static readonly HttpClient Client = CreateClient();
-    private readonly SemaphoreSlim _parallel = new(3, 3); private readonly Panel _tasks = new() { Dock = DockStyle.Fill, AutoScroll = true, Padding = new Padding(14) }; private readonly Label _summary = new() { AutoSize = true, ForeColor = Color.FromArgb(81, 103, 93), Text = "暂无传输任务" }; private readonly Button _clear = new() { Text = "清空列表", AutoSize = true, Enabled = false }; private readonly Button _activeTab = new() { Text = "上传 (0)", AutoSize = true }; private readonly Button _completedTab = new() { Text = "下载 (0)", AutoSize = true };
+    private readonly SemaphoreSlim _parallel = new(3, 3); private readonly Panel _tasks = new() { Dock = DockStyle.Fill, AutoScroll = true, Padding = new Padding(14) }; private readonly Label _summary = new() { AutoSize = true, ForeColor = Color.FromArgb(81, 103, 93), Text = "暂无传输任务" }; private readonly Button _clear = new() { Text = "清空列表", AutoSize = true, Enabled = false }; private readonly Button _uploadTab = new() { Text = "上传 (0)", AutoSize = true }; private readonly Button _downloadTab = new() { Text = "下载 (0)", AutoSize = true };
     private readonly TextBox _savePath = new() { BorderStyle = BorderStyle.None, ReadOnly = true, TabStop = false }; private readonly NotifyIcon? _tray; private readonly CancellationTokenSource _lifetime = new(); private TransferSettings _settings; private bool _exiting; private readonly bool _integrated; private bool _showDownloads;
     public MainForm(string launchArgument, bool integrated = false)
     {
@@ -22,9 +22,9 @@ internal sealed class MainForm : Form
         Panel headerText = new() { Dock = DockStyle.Top, Height = 57 }; headerText.Controls.Add(new Label { Text = "技术群快传", Dock = DockStyle.Top, Height = 31, Font = new(Font.FontFamily, 17, FontStyle.Bold), ForeColor = Color.FromArgb(18, 89, 67) });
         headerText.Controls.Add(new Label { Text = "局域网优先 · 三任务并发 · 断点续传", Dock = DockStyle.Bottom, Height = 22, ForeColor = Color.FromArgb(103, 123, 113) });
         FlowLayoutPanel tabs = new() { Dock = DockStyle.Bottom, Height = 42, FlowDirection = FlowDirection.LeftToRight, WrapContents = false, Padding = new Padding(0, 4, 0, 0) };
-        StyleTab(_activeTab, true); StyleTab(_completedTab, false); StyleButton(_clear); _clear.Margin = new Padding(18, 0, 0, 0);
-        _activeTab.Click += (_, _) => SetTab(false); _completedTab.Click += (_, _) => SetTab(true); _clear.Click += (_, _) => ClearTasks();
-        tabs.Controls.Add(_activeTab); tabs.Controls.Add(_completedTab); tabs.Controls.Add(_clear); header.Controls.Add(headerText); header.Controls.Add(tabs);
+        StyleTab(_uploadTab, true); StyleTab(_downloadTab, false); StyleButton(_clear); _clear.Margin = new Padding(18, 0, 0, 0);
+        _uploadTab.Click += (_, _) => SetTab(false); _downloadTab.Click += (_, _) => SetTab(true); _clear.Click += (_, _) => ClearTasks();
+        tabs.Controls.Add(_uploadTab); tabs.Controls.Add(_downloadTab); tabs.Controls.Add(_clear); header.Controls.Add(headerText); header.Controls.Add(tabs);
 
         TableLayoutPanel footer = new() { Dock = DockStyle.Bottom, Height = 56, Padding = new Padding(14, 9, 18, 9), BackColor = Color.White, ColumnCount = 4, RowCount = 1 };
         footer.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); footer.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 78)); footer.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); footer.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 54)); footer.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 180));
@@ -195,7 +195,7 @@ internal sealed class MainForm : Form
         _settings.SaveDirectory = dialog.SelectedPath; _savePath.Text = dialog.SelectedPath; _settings.Save();
     }
 
-    private void AddCard(Control card) { _tasks.Controls.Add(card); if (card is ITransferStatus status) _showDownloads = status.Direction == TransferDirection.Download; StyleTab(_activeTab, !_showDownloads); StyleTab(_completedTab, _showDownloads); RelayoutCards(); RefreshSummary(); }
+    private void AddCard(Control card) { _tasks.Controls.Add(card); if (card is ITransferStatus status) _showDownloads = status.Direction == TransferDirection.Download; StyleTab(_uploadTab, !_showDownloads); StyleTab(_downloadTab, _showDownloads); RelayoutCards(); RefreshSummary(); }
     private void RelayoutCards() { if (_tasks.IsDisposed) return; var cards = _tasks.Controls.Cast<Control>().Where(control => control.Visible).ToList(); int y = 12, width = Math.Max(560, _tasks.ClientSize.Width - 28 - 2); foreach (Control card in cards) { card.SetBounds(14, y, width, card.Height); y += card.Height + 8; } _tasks.AutoScrollMinSize = new Size(0, y + 14); }
     private static string SafePathSegment(string value)
     { char[] invalid = Path.GetInvalidFileNameChars(); string cleaned = new(value.Select(c => invalid.Contains(c) ? '_' : c).ToArray()); return string.IsNullOrWhiteSpace(cleaned) ? "网盘文件夹" : cleaned.Trim(); }
@@ -218,14 +218,14 @@ internal sealed class MainForm : Form
         if (InvokeRequired) { BeginInvoke(RefreshSummary); return; }
         var tasks = _tasks.Controls.Cast<Control>().OfType<ITransferStatus>().ToList();
         int uploadCount = tasks.Count(task => task.Direction == TransferDirection.Upload), downloadCount = tasks.Count(task => task.Direction == TransferDirection.Download);
-        _activeTab.Text = $"上传 ({uploadCount})"; _completedTab.Text = $"下载 ({downloadCount})";
+        _uploadTab.Text = $"上传 ({uploadCount})"; _downloadTab.Text = $"下载 ({downloadCount})";
         foreach (Control control in _tasks.Controls.Cast<Control>()) if (control is ITransferStatus managedTask) control.Visible = _showDownloads ? managedTask.Direction == TransferDirection.Download : managedTask.Direction == TransferDirection.Upload;
         var visibleTasks = tasks.Where(task => _showDownloads ? task.Direction == TransferDirection.Download : task.Direction == TransferDirection.Upload).ToList(); _clear.Enabled = visibleTasks.Count > 0; _clear.Text = _showDownloads ? "清空下载记录" : "清空上传记录";
         _summary.Text = visibleTasks.Count == 0 ? _showDownloads ? "暂无下载任务" : "暂无上传任务" : $"{(_showDownloads ? "下载" : "上传")} {visibleTasks.Count} 个任务";
         RelayoutCards();
     }
 
-    private void SetTab(bool downloads) { _showDownloads = downloads; StyleTab(_activeTab, !downloads); StyleTab(_completedTab, downloads); RefreshSummary(); }
+    private void SetTab(bool downloads) { _showDownloads = downloads; StyleTab(_uploadTab, !downloads); StyleTab(_downloadTab, downloads); RefreshSummary(); }
 
     private void ClearTasks()
     {
