@@ -9,7 +9,7 @@ using System.Windows.Forms;
 namespace TeldeTec.DownloadClient;
 internal sealed class MainForm : Form
 {
-    private const string PipeName = "QuareRenFastTransfer.v1"; internal const string SharedPipeName = "QuareRenFastTransfer.v1";
+    internal const string SharedPipeName = "QuareRenFastTransfer.v1";
     private static readonly HttpClient Client = CreateClient();
     private readonly SemaphoreSlim _parallel = new(3, 3); private readonly Panel _tasks = new() { Dock = DockStyle.Fill, AutoScroll = true, Padding = new Padding(14) }; private readonly Label _summary = new() { AutoSize = true, ForeColor = Color.FromArgb(81, 103, 93), Text = "暂无传输任务" }; private readonly Button _clear = new() { Text = "清空列表", AutoSize = true, Enabled = false }; private readonly Button _uploadTab = new() { Text = "上传 (0)", AutoSize = true }; private readonly Button _downloadTab = new() { Text = "下载 (0)", AutoSize = true };
     private readonly TextBox _savePath = new() { BorderStyle = BorderStyle.None, ReadOnly = true, TabStop = false }; private readonly NotifyIcon? _tray; private readonly CancellationTokenSource _lifetime = new(); private TransferSettings _settings; private bool _exiting; private readonly bool _integrated; private bool _showDownloads;
@@ -51,7 +51,7 @@ internal sealed class MainForm : Form
         {
             try
             {
-                using NamedPipeServerStream pipe = new(PipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                using NamedPipeServerStream pipe = new(SharedPipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 await pipe.WaitForConnectionAsync(token); using var reader = new StreamReader(pipe); string value = await reader.ReadToEndAsync(token);
                 if (!string.IsNullOrWhiteSpace(value)) BeginInvoke(() => { AddLaunch(value.Trim()); RestoreWindow(); });
             }
