@@ -219,7 +219,7 @@ internal sealed class MainForm : Form
         var tasks = _tasks.Controls.Cast<Control>().OfType<ITransferStatus>().ToList();
         int uploadCount = tasks.Count(task => task.Direction == TransferDirection.Upload), downloadCount = tasks.Count(task => task.Direction == TransferDirection.Download);
         _uploadTab.Text = $"上传 ({uploadCount})"; _downloadTab.Text = $"下载 ({downloadCount})";
-        foreach (Control control in _tasks.Controls.Cast<Control>()) if (control is ITransferStatus managedTask) control.Visible = _showDownloads ? managedTask.Direction == TransferDirection.Download : managedTask.Direction == TransferDirection.Upload;
+        foreach (Control control in _tasks.Controls) if (control is ITransferStatus managedTask) control.Visible = _showDownloads ? managedTask.Direction == TransferDirection.Download : managedTask.Direction == TransferDirection.Upload;
         var visibleTasks = tasks.Where(task => _showDownloads ? task.Direction == TransferDirection.Download : task.Direction == TransferDirection.Upload).ToList(); _clear.Enabled = visibleTasks.Count > 0; _clear.Text = _showDownloads ? "清空下载记录" : "清空上传记录";
         _summary.Text = visibleTasks.Count == 0 ? _showDownloads ? "暂无下载任务" : "暂无上传任务" : $"{(_showDownloads ? "下载" : "上传")} {visibleTasks.Count} 个任务";
         RelayoutCards();
@@ -239,7 +239,7 @@ internal sealed class MainForm : Form
     // 去掉控制字符与不可见的格式字符（零宽字符、方向控制符等），只留下可显示的文字。
     internal static string NoImeText(string value) => new(value.Where(c => !char.IsControl(c) && char.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.Format).ToArray());
     internal static void StyleButton(Button button, bool accent = false)
-    { button.FlatStyle = FlatStyle.Flat; button.FlatAppearance.BorderSize = 0; button.BackColor = accent ? Color.FromArgb(20, 117, 88) : Color.FromArgb(238, 245, 242); button.ForeColor = accent ? Color.White : Color.FromArgb(45, 82, 68); button.Cursor = Cursors.Hand; button.Padding = new Padding(9, 4, 9, 4); }
+    { button.FlatStyle = FlatStyle.Flat; button.FlatAppearance.BorderSize = 0; button.BackColor = accent ? Color.FromArgb(BrandR, BrandG, BrandB) : Color.FromArgb(238, 245, 242); button.ForeColor = accent ? Color.White : Color.FromArgb(45, 82, 68); button.Cursor = Cursors.Hand; button.Padding = new Padding(9, 4, 9, 4); }
     internal static void AttachDeleteMenu(Control root, Action delete)
     { ContextMenuStrip menu = new(); menu.Items.Add("删除任务", null, (_, _) => delete()); void Attach(Control control) { control.ContextMenuStrip = menu; foreach (Control child in control.Controls) Attach(child); } Attach(root); root.Disposed += (_, _) => menu.Dispose(); }
     private static void StyleTab(Button button, bool active) { button.FlatStyle = FlatStyle.Flat; button.FlatAppearance.BorderSize = 0; button.BackColor = Color.White; button.ForeColor = active ? Color.FromArgb(25, 103, 234) : Color.FromArgb(42, 61, 53); button.Font = new Font("Microsoft YaHei UI", 10, active ? FontStyle.Bold : FontStyle.Regular); button.Padding = new Padding(4, 5, 4, 7); button.Margin = new Padding(0, 0, 22, 0); button.Cursor = Cursors.Hand; }

@@ -12,7 +12,7 @@ internal static class TechTreeIcon
         var visual = new DrawingVisual();
         using (var context = visual.RenderOpen())
         {
-            context.DrawRoundedRectangle(new SolidColorBrush(System.Windows.Media.Color.FromRgb(20, 117, 88)), null, new Rect(0, 0, 64, 64), 14, 14);
+            context.DrawRoundedRectangle(new SolidColorBrush(System.Windows.Media.Color.FromRgb(DownloadClient.MainForm.BrandR, DownloadClient.MainForm.BrandG, DownloadClient.MainForm.BrandB)), null, new Rect(0, 0, 64, 64), 14, 14);
             var white = new System.Windows.Media.Pen(System.Windows.Media.Brushes.White, 5) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
             context.DrawLine(white, new System.Windows.Point(32, 52), new System.Windows.Point(32, 14));
             context.DrawLine(white, new System.Windows.Point(32, 36), new System.Windows.Point(18, 24));
