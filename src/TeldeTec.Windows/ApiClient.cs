@@ -147,7 +147,7 @@ public sealed class ApiClient
             var value = await response.Content.ReadFromJsonAsync<T>(_json, cancellationToken);
             return value ?? throw new ApiException("服务器返回空数据", "EMPTY_RESPONSE");
         }
-        var error = await response.Content.ReadFromJsonAsync<ApiErrorEnvelope>(_json, cancellationToken).catchNull();
+        var error = await response.Content.ReadFromJsonAsync<ApiErrorEnvelope>(_json, cancellationToken).OrNullOnError();
         throw new ApiException(error?.Error?.Message ?? $"请求失败（HTTP {(int)response.StatusCode}）", error?.Error?.Code ?? "HTTP_ERROR");
     }
 
@@ -168,7 +168,7 @@ internal sealed class ApiException(string message, string code) : Exception(mess
 
 internal static class HttpContentExtensions
 {
-    public static async Task<T?> catchNull<T>(this Task<T?> task)
+    public static async Task<T?> OrNullOnError<T>(this Task<T?> task)
     {
         try { return await task; }
         catch { return default; }
